@@ -1,0 +1,8 @@
+using System.Linq.Expressions;
+
+namespace xcorebridge.CodeGen
+{
+    public class CodeGen
+    {        
+    }
+}

@@ -1,0 +1,57 @@
+namespace xcorebridge.Reflection
+{
+    /// <summary>
+    /// Explicit values leave gaps at 12 and 23. Every later member counts on from the last explicit
+    /// value, so inserting or removing a member shifts all codes after it.
+    /// </summary>
+    public enum V8TypeCode
+    {
+        v8Unknown,
+        v8ArgumentsObject,
+        v8Array,
+        v8ArrayBuffer,
+        v8ArrayBufferView,
+        v8Boolean,
+        v8BooleanObject = 6,
+        v8DataView,
+        v8Date,
+        v8External,
+        v8False,
+        v8Float32Array,
+        v8Float64Array = 13,
+        v8Function,
+        v8GeneratorFunction,
+        v8GeneratorObject,
+        v8Int16Array,
+        v8Int32,
+        v8Int32Array,
+        v8Int8Array,
+        v8Map,
+        v8MapIterator,
+        v8NativeError = 24,
+        v8Null,
+        v8Number,
+        v8NumberObject,
+        v8Object,
+        v8Promise,
+        v8Proxy,
+        v8RegExp,
+        v8Set,
+        v8SetIterator,
+        v8SharedArrayBuffer,
+        v8String,
+        v8StringObject,
+        v8Symbol,
+        v8SymbolObject,
+        v8True,
+        v8TypedArray,
+        v8Uint16Array,
+        v8Uint32,
+        v8Uint32Array,
+        v8Uint8Array,
+        v8Uint8ClampedArray,
+        v8Undefined,
+        v8WeakMap,
+        v8WeakSet,
+    }
+}
