@@ -23,6 +23,9 @@ namespace xcorebridge
             // Replaces any earlier callback; the native function pointer must stay valid for as
             // long as errors may be posted.
             _errorDelegate = Marshal.GetDelegateForFunctionPointer<PostErrorDelegate>(errorDelegate);
+            // Removed first so that a second registration does not add the handler twice.
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
         }
 
         /// <summary>

@@ -78,7 +78,7 @@ namespace xcorebridge
                     // The message is written under key 0 as a one-entry table, using the invariant
                     // culture so numbers and dates look the same on every machine.
                     var resultPtr = Interop.CreateTableOfResults(
-                        Interop.WriteKvp(0, message.ToString(CultureInfo.InvariantCulture), freeList), freeList);
+                        Interop.WriteKvp(0, message.ToString(CultureInfo.InvariantCulture), freeList), freeList, false, false);
 
                     _serviceCall.Invoke(ServiceLevel_Log, level, resultPtr);
 
@@ -161,9 +161,11 @@ namespace xcorebridge
                 // detaches a delegate equal to the one that was attached, and a newly compiled one
                 // would not match.
                 var eventPayload = new EventPayload(hash, lambda);
-                // The subscription is recorded before it is attached. If AddSubscription throws,
-                // for example on a duplicate hash, the event never receives an untracked handler.
-                instanceInfo.AddSubscription(eventOid, hash, eventPayload);
+                // The subscription is recorded before it is attached. If AddSubscription refuses
+                // a duplicate eventOid and hash, nothing is attached, so the event never receives
+                // an untracked handler.
+                if (!instanceInfo.AddSubscription(eventOid, hash, eventPayload))
+                    return false;
 
                 eventInfo.AddEventHandler(instanceInfo.Instance, lambda);
 

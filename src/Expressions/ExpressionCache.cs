@@ -102,8 +102,10 @@ namespace xcorebridge.Expressions
 				return null;
 			}
 
-			// Needs AsyncReturnType on the matched method to build the Task-returning delegate.
-			del = ExpressionInterop.BuildCallMethodAsync(methodInfo.MethodInfo, methodInfo.AsyncReturnType.Type).Compile();
+			// Needs AsyncReturnType on the matched method to build the Task-returning delegate; a
+			// plain Task (void) is handed on as null, the builder's no-value path.
+			var asyncReturnType = methodInfo.AsyncReturnType.Type == typeof(void) ? null : methodInfo.AsyncReturnType.Type;
+			del = ExpressionInterop.BuildCallMethodAsync(methodInfo.MethodInfo, asyncReturnType).Compile();
 			_methodToDelegateAsyncMap[key] = del;
 
 			return del;
