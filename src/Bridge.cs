@@ -174,11 +174,13 @@ namespace xcorebridge
             try
             {
                 var assemblyLoadContext = AssemblyLoadContext.Default;
-                // The assembly name is treated as a file path; any load failure becomes null.
+                // The assembly name is treated as a file path; any load failure is sent to the
+                // error callback and becomes null.
                 return assemblyLoadContext.LoadFromAssemblyPath(assemblyName);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MarshalGlobalError(ex);
                 return null;
             }
         }

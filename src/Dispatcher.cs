@@ -11,8 +11,8 @@ namespace xcorebridge
         public static readonly Dispatcher Instance = new Dispatcher();
         private Dispatcher()
         {
-            // Concurrent maps, but the lookup-then-insert in GetRuntimeInfo is not atomic, so two
-            // callers can each create an entry for the same name.
+            // Concurrent maps; GetRuntimeInfo locks its lookup-then-insert, so two callers never
+            // each create an entry for the same name.
             RuntimeInfoMap = new ConcurrentDictionary<string, RuntimeInfo>();
             RidRuntimeInfoMap = new ConcurrentDictionary<int, RuntimeInfo>();
         }
@@ -25,6 +25,7 @@ namespace xcorebridge
         public RuntimeInfo GetRuntimeInfo(string loadableName)
         {
             RuntimeInfo runtime = null;
+            lock (RuntimeInfoMap)
             if (!RuntimeInfoMap.TryGetValue(loadableName, out runtime))
             {
                 // first time we've attempted loading this runtime (loadableName)

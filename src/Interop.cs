@@ -385,9 +385,8 @@ namespace xcorebridge
 
             if (asMap != null)
             {
-                // Both maps and arrays write kind 6 here, while the index-keyed overload uses 7
-                // for maps.
-                Marshal.WriteInt64(ptr, 6); ptr += Alignment;
+                // Maps write kind 7 and arrays kind 6, as in the index-keyed overload.
+                Marshal.WriteInt64(ptr, 7); ptr += Alignment;
                 WriteMapInPlace(ptr, asMap, allocations);
             }
             else if (isArray != null)

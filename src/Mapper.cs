@@ -256,7 +256,7 @@ namespace xcorebridge
                     return false;
 
                 // Not awaited. InvokeMethodInternalAsync is async void, so this returns at the
-                // first await, and any later failure is only logged.
+                // first await, and any later failure is logged and sent to the callback.
                 InvokeMethodInternalAsync(runtimeInfo, cookie, type, method, overloadId, lenParams, ptrParameters, payload, cb);
                 return true;
             }
@@ -273,8 +273,8 @@ namespace xcorebridge
 
         /// <summary>
         /// Runs on whatever context the awaited task resumes on, so the callback may fire on a
-        /// thread other than the caller's. The callback runs only when the call completes without
-        /// an exception. On failure nothing is sent, and the error goes to the log.
+        /// thread other than the caller's. On failure the error goes to the log, and the callback
+        /// gets a zero result and the exception text, as a string, in the error slot.
         /// </summary>
         public static async void InvokeMethodInternalAsync(RuntimeInfo runtimeInfo, int cookie, string type, string method, string overloadId, int lenParams, IntPtr ptrParameters, IntPtr payload, InvokeMethodAsyncCallback callback)
         {
@@ -300,6 +300,7 @@ namespace xcorebridge
             catch (Exception ex)
             {
                 InvokeLog(Log.All, $"{ex}");
+                callback(payload, IntPtr.Zero, ExpressionInterop.WriteString($"{ex}"));
             }
             finally
             {
@@ -521,21 +522,19 @@ namespace xcorebridge
         }
 
         /// <summary>
-        /// Reads the start-up request and returns a results table. Reading the request is outside
-        /// the try, so an unreadable map throws to the caller instead of producing an error table.
+        /// Reads the start-up request and returns a results table. An unreadable map gives an error
+        /// table, like an exception from the start-up itself.
         /// </summary>
         public static IntPtr Initialize(IntPtr ptrData)
         {
             InvokeLog(Log.All, $"{nameof(Initialize)} start");
-
-            var dict = (ICollection<KeyValuePair<string, object>>)Interop.ReadMapAsObject(ptrData);
 
             var hasError = false;
 
             ICollection<KeyValuePair<string, object>> response;
             try
             {
-                response = InitializeInternal(dict);
+                response = InitializeInternal((ICollection<KeyValuePair<string, object>>)Interop.ReadMapAsObject(ptrData));
             }
             catch (Exception ex)
             {
@@ -551,12 +550,13 @@ namespace xcorebridge
         }
 
         /// <summary>
-        /// Installs the log and service callback. The log level is updated only when the pointer
-        /// converts to a delegate, and on false it keeps its previous value.
+        /// Installs the log and service callback. A zero pointer clears it and gives false. The log
+        /// level is updated only when the pointer converts to a delegate, and on false it keeps its
+        /// previous value.
         /// </summary>
         public static bool SetServiceCall(int logLevel, IntPtr serviceCallDelegate)
         {
-            _serviceCall =
+            _serviceCall = serviceCallDelegate == IntPtr.Zero ? null :
                 Marshal.GetDelegateForFunctionPointer<InvokeServiceCall>(serviceCallDelegate);
 
             if (_serviceCall == null)
@@ -782,7 +782,7 @@ namespace xcorebridge
             catch (Exception ex)
             {
                 InvokeLog(Log.All, $"{ex}");
-                return new List<KeyValuePair<string, object>>();
+                throw;
             }
             finally
             {
@@ -955,34 +955,36 @@ namespace xcorebridge
 
         /// <summary>
         /// Shared shape for callback-based requests: read the map, run exec and complete the
-        /// promise with the table. When the callback pointer does not convert, exec is never run.
+        /// promise with the table. When the callback pointer is zero, exec is never run.
         /// </summary>
         static void Dispatch(IntPtr ptrData, IntPtr promise, IntPtr ptrCallback, Func<ICollection<KeyValuePair<string, object>>, ICollection<KeyValuePair<string, object>>> exec)
         {
-            var dict = (ICollection<KeyValuePair<string, object>>)Interop.ReadMapAsObject(ptrData);
-            var cb = Marshal.GetDelegateForFunctionPointer<ResponseDelegateVMap>(ptrCallback);
+            var cb = ptrCallback == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<ResponseDelegateVMap>(ptrCallback);
 
             if (cb == null)
                 return;
 
             var hasError = false;
+            var freeList = new List<IntPtr>();
+            IntPtr resultMap;
 
-            ICollection<KeyValuePair<string, object>> response = new List<KeyValuePair<string, object>>();
+            ICollection<KeyValuePair<string, object>> response;
             try
             {
-                response = exec(dict);
+                response = exec((ICollection<KeyValuePair<string, object>>)Interop.ReadMapAsObject(ptrData));
+                resultMap = Interop.WriteMap(response, freeList);
             }
             catch (Exception ex)
             {
-                // When exec throws, response is still the empty list created above, so the error
-                // table contains only this single entry.
-                response.Add(new KeyValuePair<string, object>(ex.GetType().Name, ex.ToString()));
+                // Reading the map, exec and writing its result all end here, and the error table
+                // holds only this single entry. Blocks a failed write made stay in freeList and are
+                // freed with the table.
+                response = new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>(ex.GetType().Name, ex.ToString()) };
                 hasError = true;
+                resultMap = Interop.WriteMap(response, freeList);
             }
 
-            var freeList = new List<IntPtr>();
-
-            var resultPtr = Interop.CreateTableOfResults(Interop.WriteMap(response, freeList), freeList, true, hasError);
+            var resultPtr = Interop.CreateTableOfResults(resultMap, freeList, true, hasError);
 
             // The callback receives the table pointer. Unlike InvokeLog, the table is not freed
             // here after the call.

@@ -20,8 +20,8 @@ namespace xcorebridge
         {
             this.Instances = new ConcurrentDictionary<int, InstanceInfo>();
             // Each new RuntimeInfo takes the next value of a static counter, so the first gets 1.
-            // The increment is not atomic.
-            Rid = _globalRidLoadable = _globalRidLoadable + 1;
+            // The increment is atomic, so two new entries never share a Rid.
+            Rid = System.Threading.Interlocked.Increment(ref _globalRidLoadable);
         }
 
         /// <summary>

@@ -36,6 +36,9 @@ namespace xcorebridge.Tests
                 var line = Assert.Single(lines);
                 Assert.Equal(Mapper.Log.Debug, line.Level);
                 Assert.Equal(new KeyValuePair<string, object>("0", "step 1"), line.Entry);
+                Assert.False(Mapper.SetServiceCall((int)Mapper.Log.Debug, IntPtr.Zero));
+                Mapper.InvokeLog(Mapper.Log.Debug, $"after clearing");
+                Assert.Single(lines);
             }
             finally
             {
@@ -77,6 +80,9 @@ namespace xcorebridge.Tests
 
             Assert.Equal("Cannot find the specified type", HostMemory.Find(Read(Initialize("NativeHost.Missing", "Start")), "error"));
             Assert.Equal("Cannot find the specified static method", HostMemory.Find(Read(Initialize(Host.ClassName, "Missing")), "error"));
+            var unreadable = HostMemory.ReadTable(Mapper.Initialize(mem.Map(("bad", (ValueKind)9))));
+            Assert.True(unreadable.IsError);
+            Assert.Equal("NotSupportedException", Assert.Single(HostMemory.ReadMap(unreadable.Result)).Key);
         }
 
         [Fact]
@@ -96,6 +102,8 @@ namespace xcorebridge.Tests
             Assert.Equal(".18", HostMemory.Find(add, "OverloadId"));
             Assert.Equal("amount", ((List<KeyValuePair<string, object>>)HostMemory.Find(add, "Parameters")).Single().Key);
             Assert.NotNull(Member(description, "Events", "Changed"));
+            var constructorsEntry = Marshal.ReadIntPtr(HostMemory.ReadTable(table).Result, 8 * 8);
+            Assert.Equal((long)ValueKind.ObjectKind, Marshal.ReadInt64(constructorsEntry, 2 * 8));
         }
 
         [Fact]
@@ -106,13 +114,21 @@ namespace xcorebridge.Tests
 
             Assert.True(read.IsError);
             Assert.NotEmpty(HostMemory.ReadMap(read.Result));
+
+            var unreadable = (Promise: IntPtr.Zero, Table: IntPtr.Zero);
+            Mapper.LoadAndMapEx(mem.Map(("bad", (ValueKind)9)), (IntPtr)6, HostMemory.FunctionPointer<ResponseDelegateVMap>((promise, table) => unreadable = (promise, table)));
+            Assert.Equal((IntPtr)6, unreadable.Promise);
+            Assert.True(HostMemory.ReadTable(unreadable.Table).IsError);
+            Assert.Equal("NotSupportedException", Assert.Single(Read(unreadable.Table)).Key);
+            Mapper.LoadAndMapEx(mem.Map(("className", Host.ClassName)), (IntPtr)6, IntPtr.Zero);
         }
 
         [Fact]
         public void LoadClassDescribesAKnownClassByNameOrRidAndACoreLibraryClass()
         {
             using var mem = new HostMemory();
-            var rid = (int)HostMemory.Find(Host.Describe(mem), "rid");
+            var description = Host.Describe(mem);
+            var rid = (int)HostMemory.Find(description, "rid");
 
             var byName = Read(Mapper.LoadClass(mem.Map(("loadableName", Host.ClassName))));
             var byRid = Read(Mapper.LoadClass(mem.Map(("rid", rid))));
@@ -122,6 +138,8 @@ namespace xcorebridge.Tests
             Assert.Equal("Counter", HostMemory.Find(byRid, "Name"));
             Assert.Equal("StringBuilder", HostMemory.Find(core, "Name"));
             Assert.NotNull(Member(core, "Methods", "Append"));
+            var taskName = (string)HostMemory.Find(Member(description, "Methods", "AddLater"), "LoadableName");
+            Assert.Equal("Task`1", HostMemory.Find(Read(Mapper.LoadClass(mem.Map(("loadableName", taskName)))), "Name"));
         }
 
         [Fact]
@@ -142,6 +160,8 @@ namespace xcorebridge.Tests
             Assert.NotEqual(0, cookie);
             Assert.Equal(5, Marshal.ReadInt32(mem.PropertyGet(cookie, Host.ClassName, "Value", "")));
             Assert.Equal(IntPtr.Zero, mem.InvokeMethod(cookie, Host.ClassName, null, ".18", 1));
+            Mapper.LoadClass(mem.Map(("loadableName", "System.TimeSpan")));
+            Assert.NotEqual(IntPtr.Zero, mem.InvokeMethod(0, "System.TimeSpan", null, ".18.18.18", 1, 2, 3));
         }
 
         [Fact]
@@ -156,6 +176,9 @@ namespace xcorebridge.Tests
             Assert.StartsWith("c is at 8 ", HostMemory.ReadString(mem.InvokeMethod(cookie, Host.ClassName, "Describe", ".35", "c")));
             var copy = HostMemory.ReadReference(mem.InvokeMethod(cookie, Host.ClassName, "Copy", ""));
             Assert.Equal("Counter", HostMemory.Find(Read(Mapper.LoadClass(mem.Map(("rid", copy.Rid)))), "Name"));
+            Mapper.LoadClass(mem.Map(("loadableName", "System.TimeSpan")));
+            var hours = HostMemory.ReadReference(mem.InvokeMethod(0, "System.TimeSpan", "FromHours", ".26", 2.0));
+            Assert.Equal("TimeSpan", HostMemory.Find(Read(Mapper.LoadClass(mem.Map(("rid", hours.Rid)))), "Name"));
             Assert.Equal(IntPtr.Zero, mem.InvokeMethod(cookie, Host.ClassName, "Reset", ""));
             Assert.Equal(0, Marshal.ReadInt32(mem.PropertyGet(cookie, Host.ClassName, "Value", "")));
         }
@@ -165,17 +188,21 @@ namespace xcorebridge.Tests
         {
             using var mem = new HostMemory();
             var cookie = Host.NewCounter(mem, 1);
-            var results = new List<(IntPtr Promise, int Value)>();
+            var results = new List<(IntPtr Promise, int Value, string Error)>();
             var done = new SemaphoreSlim(0);
             var callback = HostMemory.FunctionPointer<Mapper.InvokeMethodAsyncCallback>((promise, result, error) =>
             {
-                results.Add((promise, Marshal.ReadInt32(result)));
+                results.Add(error == IntPtr.Zero ? (promise, Marshal.ReadInt32(result), null) : (promise, 0, HostMemory.ReadString(error)));
                 done.Release();
             });
 
             Assert.True(mem.InvokeMethodAsync(cookie, Host.ClassName, "AddLater", ".18", (IntPtr)9, callback, 4));
             Assert.True(done.Wait(5000));
-            Assert.Equal(((IntPtr)9, 5), results.Single());
+            Assert.Equal(((IntPtr)9, 5, (string)null), results.Single());
+            Assert.True(mem.InvokeMethodAsync(-1, Host.ClassName, "AddLater", ".18", (IntPtr)10, callback, 4));
+            Assert.True(done.Wait(5000));
+            Assert.Equal((IntPtr)10, results[1].Promise);
+            Assert.Contains("NullReferenceException", results[1].Error);
             Assert.False(mem.InvokeMethodAsync(cookie, Host.ClassName, null, "", (IntPtr)9, callback));
         }
 
@@ -210,6 +237,8 @@ namespace xcorebridge.Tests
             Assert.Equal(12, Marshal.ReadInt32(mem.PropertyGet(cookie, Host.ClassName, "Value", "")));
             Assert.Equal("laps", HostMemory.ReadString(mem.PropertyGet(0, Host.ClassName, "Unit", "")));
             Assert.Equal("two", HostMemory.ReadString(mem.PropertyGet(cookie, Host.ClassName, "Item", ".18", 2)));
+            Mapper.LoadClass(mem.Map(("loadableName", "System.DateTime")));
+            Assert.NotEqual(IntPtr.Zero, mem.PropertyGet(0, "System.DateTime", "Now", ""));
         }
 
         [Fact]

@@ -127,9 +127,9 @@ namespace xcorebridge.Expressions
 
             // Build the expression for calling the constructor method
             var callExpr = Expression.Assign(instance, Expression.New(constructorInfo, exprList));
-            // The last expression in a block is the block's value, so the new instance becomes the
-            // lambda's Object result and value types are boxed.
-            body.Add(callExpr);
+            // The last expression in a block is the block's value, so the new instance, converted
+            // to Object to box value types, becomes the lambda's result.
+            body.Add(Expression.Convert(callExpr, typeof(Object)));
 
             // Make a lambda expression so we can execute this :)
             return Expression.Lambda<Func<int, IntPtr, Object>>(Expression.Block(localVars, body), length, parameters);
@@ -164,9 +164,9 @@ namespace xcorebridge.Expressions
 
             // Assign the cast to our variable
             var instanceAssign = Expression.Assign(instance, objAsType);
-            // The cast runs even for static methods, so obj must still be an instance of declType
-            // or null, or else an InvalidCastException is thrown.
-            body.Add(instanceAssign);
+            // The cast runs only for instance methods, where obj must be an instance of declType
+            // or else an InvalidCastException is thrown; static methods, of structs too, ignore it.
+            if (!methodInfo.IsStatic) body.Add(instanceAssign);
 
             // Length of the params
             var length = Expression.Parameter(int32, "length");
@@ -292,7 +292,7 @@ namespace xcorebridge.Expressions
 
             // Assign the cast to our variable
             var instanceAssign = Expression.Assign(instance, objAsType);
-            body.Add(instanceAssign);
+            if (!methodInfo.IsStatic) body.Add(instanceAssign);
 
             // Length of the params
             var length = Expression.Parameter(int32, "length");
@@ -419,7 +419,7 @@ namespace xcorebridge.Expressions
 
             // Assign the cast to our variable
             var instanceAssign = Expression.Assign(instance, objAsType);
-            body.Add(instanceAssign);
+            if (!(propertyInfo.GetMethod ?? propertyInfo.SetMethod).IsStatic) body.Add(instanceAssign);
 
             // Length of the params
             var length = Expression.Parameter(int32, "length");
@@ -550,7 +550,7 @@ namespace xcorebridge.Expressions
 
             // Assign the cast to our variable
             var instanceAssign = Expression.Assign(instance, objAsType);
-            body.Add(instanceAssign);
+            if (!(propertyInfo.GetMethod ?? propertyInfo.SetMethod).IsStatic) body.Add(instanceAssign);
 
             // Length of the params
             var length = Expression.Parameter(int32, "length");
@@ -904,11 +904,11 @@ namespace xcorebridge.Expressions
         {
             MethodInfo conv;
             // Unlike ToClrConversions, an unknown type never throws here; it falls back to
-            // WriteObject, which boxes the value and returns a reference.
+            // WriteObject made for that type, which boxes the value and returns a reference.
             if (_fromClrConversions.TryGetValue(type, out conv))
                 return conv;
             // We're boxing it
-            return _writeObject;
+            return _writeObject.MakeGenericMethod(type);
         }
 
         /* Helper method for making async conversion back to JS */
@@ -1054,7 +1054,7 @@ namespace xcorebridge.Expressions
         }
 
         /* Write an Object to void* */
-        public static IntPtr WriteObject(Object obj)
+        public static IntPtr WriteObject<T>(T obj)
         {
             // This is where things get fun... We should pass a reference to our object to javascript
             if (obj == null)

@@ -84,8 +84,8 @@ namespace xcorebridge.Reflection
             var sb = new StringBuilder();
 
             sb.AppendLine(ToShortString());
-            sb.Append(string.Join("\r\n", Constructors.Select(p => "    " + p.ToString())));
-            sb.Append(string.Join("\r\n", Properties.Select(p => "    " + p.ToString())));
+            sb.AppendLine(string.Join("\r\n", Constructors.Select(p => "    " + p.ToString())));
+            sb.AppendLine(string.Join("\r\n", Properties.Select(p => "    " + p.ToString())));
             sb.Append(string.Join("\r\n", Methods.Select(p => "    " + p.ToString())));            
             return sb.ToString();
         }
