@@ -385,43 +385,43 @@ namespace xcorebridge
 
             if (asMap != null)
             {
-                // Maps write kind 7 and arrays kind 6, as in the index-keyed overload.
-                Marshal.WriteInt64(ptr, 7); ptr += Alignment;
+                // Maps write ObjectKind and arrays ArrayKind, as in the index-keyed overload.
+                Marshal.WriteInt64(ptr, (long)ValueKind.ObjectKind); ptr += Alignment;
                 WriteMapInPlace(ptr, asMap, allocations);
             }
             else if (isArray != null)
             {
-                Marshal.WriteInt64(ptr, 6); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.ArrayKind); ptr += Alignment;
                 WriteMapInPlace(ptr, isArray, allocations);
             }
             else if (kvp.Value is bool)
             {
-                Marshal.WriteInt64(ptr, 1); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.BoolKind); ptr += Alignment;
                 WriteBoolean(ptr, (bool)kvp.Value);
                 // Pads scalars to match the five-slot layout used by strings.
                 ptr += Alignment * 2;
             }
             else if (kvp.Value is int)
             {
-                Marshal.WriteInt64(ptr, 2); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.Integer32Kind); ptr += Alignment;
                 WriteInteger(ptr, (int)kvp.Value);
                 ptr += Alignment * 2;
             }
             else if (kvp.Value is uint)
             {
-                Marshal.WriteInt64(ptr, 3); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.Uinteger32Kind); ptr += Alignment;
                 WriteUInteger(ptr, (uint)kvp.Value);
                 ptr += Alignment * 2;
             }
             else if (kvp.Value is double)
             {
-                Marshal.WriteInt64(ptr, 4); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.NumberKind); ptr += Alignment;
                 WriteNumber(ptr, (double)kvp.Value);
                 ptr += Alignment * 2;
             }
             else if (kvp.Value is string)
             {
-                Marshal.WriteInt64(ptr, 5); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.StringKind); ptr += Alignment;
                 var value = (string)kvp.Value;
                 // String values take two slots for length and pointer, filling the fifth slot.
                 Marshal.WriteInt64(ptr, value.Length); ptr += Alignment;
@@ -472,41 +472,41 @@ namespace xcorebridge
 
             if (asMap != null)
             {
-                Marshal.WriteInt64(ptr, 7); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.ObjectKind); ptr += Alignment;
                 WriteMapInPlace(ptr, asMap, allocations);
             }
             else if (isArray != null)
             {
-                Marshal.WriteInt64(ptr, 6); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.ArrayKind); ptr += Alignment;
                 WriteMapInPlace(ptr, isArray, allocations);
             }
             else if (kvp is bool)
             {
-                Marshal.WriteInt64(ptr, 1); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.BoolKind); ptr += Alignment;
                 WriteBoolean(ptr, (bool)kvp);
                 ptr += Alignment * 2;
             }
             else if (kvp is int)
             {
-                Marshal.WriteInt64(ptr, 2); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.Integer32Kind); ptr += Alignment;
                 WriteInteger(ptr, (int)kvp);
                 ptr += Alignment * 2;
             }
             else if (kvp is uint)
             {
-                Marshal.WriteInt64(ptr, 3); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.Uinteger32Kind); ptr += Alignment;
                 WriteUInteger(ptr, (uint)kvp);
                 ptr += Alignment * 2;
             }
             else if (kvp is double)
             {
-                Marshal.WriteInt64(ptr, 4); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.NumberKind); ptr += Alignment;
                 WriteNumber(ptr, (double)kvp);
                 ptr += Alignment * 2;
             }
             else if (kvp is string)
             {
-                Marshal.WriteInt64(ptr, 5); ptr += Alignment;
+                Marshal.WriteInt64(ptr, (long)ValueKind.StringKind); ptr += Alignment;
                 var value = (string)kvp;
                 Marshal.WriteInt64(ptr, value.Length); ptr += Alignment;
                 Marshal.WriteIntPtr(ptr, WriteString(value, allocations));

@@ -990,7 +990,7 @@ namespace xcorebridge.Expressions
             // pointer to UTF-16 characters at offset 8, the same layout WriteString produces.
             ptr = Marshal.ReadIntPtr(ptr);
             var length = Marshal.ReadInt64(ptr);
-            var strPtr = Marshal.ReadIntPtr(ptr, 8);
+            var strPtr = Marshal.ReadIntPtr(ptr, Interop.Alignment);
             // The count is in UTF-16 code units, not bytes; a count beyond int range is truncated
             // by the cast.
             return Marshal.PtrToStringUni(strPtr, (int)length);
@@ -1041,14 +1041,14 @@ namespace xcorebridge.Expressions
                 // Null goes out as length 0 with a zero pointer, so the reader can tell it apart
                 // from an empty string only by that pointer.
                 Marshal.WriteInt64(ptr, 0);
-                Marshal.WriteIntPtr(ptr + 8, IntPtr.Zero);
+                Marshal.WriteIntPtr(ptr + Interop.Alignment, IntPtr.Zero);
             }
             else
             {
                 Marshal.WriteInt64(ptr, str.Length);
                 // StringToHGlobalUni makes a second unmanaged block that is separate from ptr;
                 // both blocks belong to the receiver.
-                Marshal.WriteIntPtr(ptr + 8, Marshal.StringToHGlobalUni(str));
+                Marshal.WriteIntPtr(ptr + Interop.Alignment, Marshal.StringToHGlobalUni(str));
             }
             return ptr;
         }
