@@ -92,7 +92,7 @@ namespace xcorebridge
             // characters, occupying two slots.
             var length = Marshal.ReadInt64(ptr);
             // The length is in UTF-16 code units, not bytes, and is truncated to Int32.
-            return Marshal.PtrToStringUni(Marshal.ReadIntPtr(ptr, (Int32)Alignment), (Int32)length);
+            return Marshal.PtrToStringUni(Marshal.ReadIntPtr(ptr, Alignment), (Int32)length);
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace xcorebridge
         /// <returns>A managed value of `string` type</returns>
         public static string ReadRawStringW(Int32 size, IntPtr ptr)
         {
-            return Marshal.PtrToStringUni(ptr, (Int32)size);
+            return Marshal.PtrToStringUni(ptr, size);
         }
 
         /// <summary>
@@ -173,14 +173,14 @@ namespace xcorebridge
         {
             // The map header is a 64-bit count followed by a pointer to contiguous entries.
             var length = (int)Marshal.ReadInt64(ptr);
-            var kvpPtr = Marshal.ReadIntPtr(ptr, (int)Alignment);
+            var kvpPtr = Marshal.ReadIntPtr(ptr, Alignment);
             return ReadKvpAsObject(length, kvpPtr);
         }
 
         public static object[] ReadMapAsArray(IntPtr ptr)
         {
             var length = (int)Marshal.ReadInt64(ptr);
-            var kvpPtr = Marshal.ReadIntPtr(ptr, (int)Alignment);
+            var kvpPtr = Marshal.ReadIntPtr(ptr, Alignment);
             return ReadKvpAsArray(length, kvpPtr);
         }
 
@@ -300,7 +300,7 @@ namespace xcorebridge
             // One count slot plus one pointer slot per entry, e.g. 3 entries take 32 bytes.
             var sizeOfMap = sizeOfMapItem + map.Count * Alignment;
 
-            IntPtr ptr = Marshal.AllocHGlobal((Int32)sizeOfMap);
+            IntPtr ptr = Marshal.AllocHGlobal(sizeOfMap);
             // Each block is recorded so the result table can free it; the list owns everything
             // written here.
             allocations.Add(ptr);
@@ -313,7 +313,7 @@ namespace xcorebridge
             var sizeOfMapItem = Alignment;
             var sizeOfMap = sizeOfMapItem + map.Length * Alignment;
 
-            IntPtr ptr = Marshal.AllocHGlobal((Int32)sizeOfMap);
+            IntPtr ptr = Marshal.AllocHGlobal(sizeOfMap);
             allocations.Add(ptr);
             WriteMapInPlace(ptr, map, allocations);
             return ptr;
@@ -665,15 +665,15 @@ namespace xcorebridge
             // The header has four slots, followed by one pointer slot per allocation, e.g. 3
             // allocations need 56 bytes.
             int preallocSize = 4; // result, isManualFreeRequired, isError, allocations.count
-            IntPtr table = Marshal.AllocHGlobal((Int32)(Alignment * (preallocSize + allocations.Count)));
+            IntPtr table = Marshal.AllocHGlobal(Alignment * (preallocSize + allocations.Count));
             // The result pointer is stored as given and is not added to the freed list.
             Marshal.WriteIntPtr(table, 0, result);
-            Marshal.WriteInt64(table, (Int32)Alignment, isManualFreeRequired ? 1 : 0);
-            Marshal.WriteInt64(table, (Int32)(Alignment * 2), isError ? 1 : 0);
-            Marshal.WriteInt64(table, (Int32)(Alignment * 3), allocations.Count);
+            Marshal.WriteInt64(table, Alignment, isManualFreeRequired ? 1 : 0);
+            Marshal.WriteInt64(table, Alignment * 2, isError ? 1 : 0);
+            Marshal.WriteInt64(table, Alignment * 3, allocations.Count);
             for (int i = 0; i < allocations.Count; i++)
             {
-                Marshal.WriteIntPtr(table, (Int32)(((Int32)i + preallocSize) * Alignment), allocations[i]);
+                Marshal.WriteIntPtr(table, (i + preallocSize) * Alignment, allocations[i]);
             }
             return table;
         }
@@ -698,7 +698,7 @@ namespace xcorebridge
 
         internal static void FreeTableOfResults(IntPtr table, bool forceDeallocation)
         {
-            long isManual = Marshal.ReadInt64(table, (Int32)Alignment);
+            long isManual = Marshal.ReadInt64(table, Alignment);
             // Tables without the manual flag are left to the native side unless deallocation is
             // forced.
             if (!forceDeallocation && isManual == 0)
@@ -706,12 +706,12 @@ namespace xcorebridge
                 Console.WriteLine("FreeTableOfResults: exiting because it was not required");
                 return;
             }
-            long allocCount = Marshal.ReadInt64(table, (Int32)(Alignment * 3));
+            long allocCount = Marshal.ReadInt64(table, Alignment * 3);
             for (int i = 0; i < allocCount; i++)
             {
                 // Frees each recorded block and then the table itself; the table must not be used
                 // afterwards.
-                Marshal.FreeHGlobal(Marshal.ReadIntPtr(table, (Int32)(Alignment * (4 + i))));
+                Marshal.FreeHGlobal(Marshal.ReadIntPtr(table, Alignment * (4 + i)));
             }
             Marshal.FreeHGlobal(table);
         }

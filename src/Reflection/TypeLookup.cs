@@ -9,10 +9,10 @@ namespace xcorebridge.Reflection
     /// </summary>
     internal class TypeLookup
     {
-        private IDictionary<string, object> _map;
+        private IDictionary<string, InfoType> _map;
         public TypeLookup()
         {
-            _map = new Dictionary<string, object>();
+            _map = new Dictionary<string, InfoType>();
         }
 
         public void Add(InfoType infoType)
@@ -22,11 +22,10 @@ namespace xcorebridge.Reflection
 
         public InfoType Get(string loadableName)
         {
-            object o;
-            if (_map.TryGetValue(loadableName, out o))
+            InfoType infoType;
+            if (_map.TryGetValue(loadableName, out infoType))
             {
-                // Only InfoType values are ever stored, so this cast does not fail.
-                return (InfoType)o;
+                return infoType;
             }
             return null;
         }
