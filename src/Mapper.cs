@@ -291,11 +291,9 @@ namespace xcorebridge
                 var result = await ExpressionCache.Instance.GetMethodDelegateAsync(runtimeInfo, method, overloadId)
                             .Invoke(instanceInfo?.Instance, lenParams, ptrParameters, payload);
 
-                var resultOid = result;
-
                 // Success is reported in the second argument. The error slot is always IntPtr.Zero
                 // on this path.
-                callback(payload, resultOid, IntPtr.Zero);
+                callback(payload, result, IntPtr.Zero);
             }
             catch (Exception ex)
             {
@@ -443,10 +441,8 @@ namespace xcorebridge
                     instanceInfo = runtimeInfo.GetInstance(cookie);
 
 
-                var result = ExpressionCache.Instance.GetMethodDelegate(runtimeInfo, method, overloadId)
+                return ExpressionCache.Instance.GetMethodDelegate(runtimeInfo, method, overloadId)
                             .Invoke(instanceInfo?.Instance, lenParams, ptrParameters);
-
-                return result;
             }
             catch (Exception ex)
             {

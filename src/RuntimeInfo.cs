@@ -76,9 +76,7 @@ namespace xcorebridge
         /// </summary>
         public InfoEvent GetEventByOid(int oid)
         {
-            InfoEvent result;            
-            result = Metadata.Events.FirstOrDefault((e) => e.Oid == oid);
-            return result;
+            return Metadata.Events.FirstOrDefault((e) => e.Oid == oid);
         }
 
     }

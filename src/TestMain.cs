@@ -62,7 +62,7 @@ namespace xcorebridge
 		public static void PassKV2(IntPtr ptr)
 		{
 			Console.WriteLine($"PassKV2");
-			var result = Interop.ReadMapAsObject(ptr) as ICollection<KeyValuePair<String,Object>>;
+			Interop.ReadMapAsObject(ptr);
         }
 
 		/// <summary>

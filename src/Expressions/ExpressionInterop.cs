@@ -71,20 +71,18 @@ namespace xcorebridge.Expressions
             var exprList = new List<Expression>();
             var localVars = new List<ParameterExpression>();
 
-            // Get the declaring type and parameter types
+            // Get the declaring type
             Type declType = constructorInfo.DeclaringType;
-            Type int32 = typeof(int);
-            Type intPtr = typeof(IntPtr);
 
             // We'll make an instance to assign our object to
             var instance = Expression.Variable(declType, "instance");
             localVars.Add(instance);
 
             // Length of the params
-            var length = Expression.Parameter(int32, "length");
+            var length = Expression.Parameter(typeof(int), "length");
 
             // Convert that pointer to a list of params
-            var parameters = Expression.Parameter(intPtr, "parameters");
+            var parameters = Expression.Parameter(typeof(IntPtr), "parameters");
 
             // We'll need a pointer for incrementing through the array
             var ptr = Expression.Variable(typeof(IntPtr), "ptr");
@@ -149,10 +147,8 @@ namespace xcorebridge.Expressions
             var exprList = new List<Expression>();
             var localVars = new List<ParameterExpression>();
 
-            // Get the declaring type and parameter types
+            // Get the declaring type
             Type declType = methodInfo.DeclaringType;
-            Type int32 = typeof(int);
-            Type intPtr = typeof(IntPtr);
 
             // This would be our object that the method is to be called on
             var obj = Expression.Parameter(typeof(Object), "obj");
@@ -169,10 +165,10 @@ namespace xcorebridge.Expressions
             if (!methodInfo.IsStatic) body.Add(instanceAssign);
 
             // Length of the params
-            var length = Expression.Parameter(int32, "length");
+            var length = Expression.Parameter(typeof(int), "length");
 
             // Convert that pointer to a list of params
-            var parameters = Expression.Parameter(intPtr, "parameters");
+            var parameters = Expression.Parameter(typeof(IntPtr), "parameters");
 
             // Create a variable if this method has a return type
             ParameterExpression result = null;
@@ -276,11 +272,8 @@ namespace xcorebridge.Expressions
             var exprList = new List<Expression>();
             var localVars = new List<ParameterExpression>();
 
-            // Get the declaring type and parameter types
+            // Get the declaring type
             Type declType = methodInfo.DeclaringType;
-            Type int32 = typeof(int);
-            Type intPtr = typeof(IntPtr);
-            Type objPtr = typeof(IntPtr);
 
             // This would be our object that the method is to be called on
             var obj = Expression.Parameter(typeof(Object), "obj");
@@ -295,13 +288,13 @@ namespace xcorebridge.Expressions
             if (!methodInfo.IsStatic) body.Add(instanceAssign);
 
             // Length of the params
-            var length = Expression.Parameter(int32, "length");
+            var length = Expression.Parameter(typeof(int), "length");
 
             // Convert that pointer to a list of params
-            var parameters = Expression.Parameter(intPtr, "parameters");
+            var parameters = Expression.Parameter(typeof(IntPtr), "parameters");
 
             // The payload may be passed as well
-            var payload = Expression.Parameter(objPtr, "payload");
+            var payload = Expression.Parameter(typeof(IntPtr), "payload");
 
             // This is to hold the return of the method call
             var result = Expression.Variable(methodInfo.ReturnType, "result");
@@ -404,10 +397,8 @@ namespace xcorebridge.Expressions
             var exprList = new List<Expression>();
             var localVars = new List<ParameterExpression>();
 
-            // Get the declaring type and parameter types
+            // Get the declaring type
             Type declType = propertyInfo.DeclaringType;
-            Type int32 = typeof(int);
-            Type intPtr = typeof(IntPtr);
 
             // This would be our object that the method is to be called on
             var obj = Expression.Parameter(typeof(Object), "obj");
@@ -422,10 +413,10 @@ namespace xcorebridge.Expressions
             if (!(propertyInfo.GetMethod ?? propertyInfo.SetMethod).IsStatic) body.Add(instanceAssign);
 
             // Length of the params
-            var length = Expression.Parameter(int32, "length");
+            var length = Expression.Parameter(typeof(int), "length");
 
             // Convert that pointer to a list of params
-            var parameters = Expression.Parameter(intPtr, "parameters");
+            var parameters = Expression.Parameter(typeof(IntPtr), "parameters");
 
             // Make a variable for the actual result
             var result = Expression.Variable(propertyInfo.PropertyType, "result");
@@ -436,11 +427,10 @@ namespace xcorebridge.Expressions
             localVars.Add(ptr);
 
             // Make sure we received the right number of parameters
-            var expectedParams = length;
             var pis = propertyInfo.GetIndexParameters();
             var validateExpr =
                 Expression.IfThen(
-                    Expression.NotEqual(expectedParams, Expression.Constant(pis.Length)),
+                    Expression.NotEqual(length, Expression.Constant(pis.Length)),
                         Expression.Throw(Expression.New(typeof(Exception).GetConstructor(new Type[] { typeof(String) }), Expression.Constant("Invalid number of parameters calling an Indexed Property", typeof(string)))));
             body.Add(validateExpr);
 
@@ -535,10 +525,8 @@ namespace xcorebridge.Expressions
             var exprList = new List<Expression>();
             var localVars = new List<ParameterExpression>();
 
-            // Get the declaring type and parameter types
+            // Get the declaring type
             Type declType = propertyInfo.DeclaringType;
-            Type int32 = typeof(int);
-            Type intPtr = typeof(IntPtr);
 
             // This would be our object that the method is to be called on
             var obj = Expression.Parameter(typeof(Object), "obj");
@@ -553,10 +541,10 @@ namespace xcorebridge.Expressions
             if (!(propertyInfo.GetMethod ?? propertyInfo.SetMethod).IsStatic) body.Add(instanceAssign);
 
             // Length of the params
-            var length = Expression.Parameter(int32, "length");
+            var length = Expression.Parameter(typeof(int), "length");
 
             // Convert that pointer to a list of params
-            var parameters = Expression.Parameter(intPtr, "parameters");
+            var parameters = Expression.Parameter(typeof(IntPtr), "parameters");
 
             // We'll need a pointer for incrementing through the array
             var ptr = Expression.Variable(typeof(IntPtr), "ptr");
@@ -852,7 +840,7 @@ namespace xcorebridge.Expressions
             var parameters = new List<ParameterExpression>();
             var localVars = new List<ParameterExpression>();
 
-            // Get the declaring type and parameter types
+            // Get the declaring type
             Type declType = eventInfo.DeclaringType;
 
             // This would be our object that the method is to be called on
