@@ -340,9 +340,9 @@ namespace xcorebridge
             ptr += Alignment;
 
             int i = 0;
-            foreach (var kvp in map)
+            foreach (var item in map)
             {
-                IntPtr kvpAlloc = WriteKvp(i, kvp, allocations);
+                IntPtr kvpAlloc = WriteKvp(i, item, allocations);
                 i++;
                 Marshal.WriteIntPtr(ptr, kvpAlloc);
                 ptr += Alignment;
@@ -353,7 +353,7 @@ namespace xcorebridge
         {
             // A Dictionary also matches here, so maps are checked before arrays and scalars.
             var asMap = kvp.Value as ICollection<KeyValuePair<string, object>>;
-            var isArray = kvp.Value as object[];
+            var asArray = kvp.Value as object[];
 
             int sizeOfKvp;
             if (asMap != null)
@@ -362,9 +362,9 @@ namespace xcorebridge
                 // give 32 + 8 + 16 = 56 bytes.
                 sizeOfKvp = Alignment * 4 + asMap.Count * Alignment;
             }
-            else if (isArray != null)
+            else if (asArray != null)
             {
-                sizeOfKvp = Alignment * 4 + isArray.Length * Alignment;
+                sizeOfKvp = Alignment * 4 + asArray.Length * Alignment;
             }
             else
             {
@@ -389,10 +389,10 @@ namespace xcorebridge
                 Marshal.WriteInt64(ptr, (long)ValueKind.ObjectKind); ptr += Alignment;
                 WriteMapInPlace(ptr, asMap, allocations);
             }
-            else if (isArray != null)
+            else if (asArray != null)
             {
                 Marshal.WriteInt64(ptr, (long)ValueKind.ArrayKind); ptr += Alignment;
-                WriteMapInPlace(ptr, isArray, allocations);
+                WriteMapInPlace(ptr, asArray, allocations);
             }
             else if (kvp.Value is bool)
             {
@@ -438,19 +438,19 @@ namespace xcorebridge
 
             return startPtr;
         }
-        public static IntPtr WriteKvp(Int32 index, object kvp, List<IntPtr> allocations)
+        public static IntPtr WriteKvp(Int32 index, object item, List<IntPtr> allocations)
         {
-            var asMap = kvp as ICollection<KeyValuePair<string, object>>;
-            var isArray = kvp as object[];
+            var asMap = item as ICollection<KeyValuePair<string, object>>;
+            var asArray = item as object[];
 
             int sizeOfKvp;
             if (asMap != null)
             {
                 sizeOfKvp = Alignment * 4 + asMap.Count * Alignment;
             }
-            else if (isArray != null)
+            else if (asArray != null)
             {
-                sizeOfKvp = Alignment * 4 + isArray.Length * Alignment;
+                sizeOfKvp = Alignment * 4 + asArray.Length * Alignment;
             }
             else
             {
@@ -475,47 +475,47 @@ namespace xcorebridge
                 Marshal.WriteInt64(ptr, (long)ValueKind.ObjectKind); ptr += Alignment;
                 WriteMapInPlace(ptr, asMap, allocations);
             }
-            else if (isArray != null)
+            else if (asArray != null)
             {
                 Marshal.WriteInt64(ptr, (long)ValueKind.ArrayKind); ptr += Alignment;
-                WriteMapInPlace(ptr, isArray, allocations);
+                WriteMapInPlace(ptr, asArray, allocations);
             }
-            else if (kvp is bool)
+            else if (item is bool)
             {
                 Marshal.WriteInt64(ptr, (long)ValueKind.BoolKind); ptr += Alignment;
-                WriteBoolean(ptr, (bool)kvp);
+                WriteBoolean(ptr, (bool)item);
                 ptr += Alignment * 2;
             }
-            else if (kvp is int)
+            else if (item is int)
             {
                 Marshal.WriteInt64(ptr, (long)ValueKind.Integer32Kind); ptr += Alignment;
-                WriteInteger(ptr, (int)kvp);
+                WriteInteger(ptr, (int)item);
                 ptr += Alignment * 2;
             }
-            else if (kvp is uint)
+            else if (item is uint)
             {
                 Marshal.WriteInt64(ptr, (long)ValueKind.Uinteger32Kind); ptr += Alignment;
-                WriteUInteger(ptr, (uint)kvp);
+                WriteUInteger(ptr, (uint)item);
                 ptr += Alignment * 2;
             }
-            else if (kvp is double)
+            else if (item is double)
             {
                 Marshal.WriteInt64(ptr, (long)ValueKind.NumberKind); ptr += Alignment;
-                WriteNumber(ptr, (double)kvp);
+                WriteNumber(ptr, (double)item);
                 ptr += Alignment * 2;
             }
-            else if (kvp is string)
+            else if (item is string)
             {
                 Marshal.WriteInt64(ptr, (long)ValueKind.StringKind); ptr += Alignment;
-                var value = (string)kvp;
+                var value = (string)item;
                 Marshal.WriteInt64(ptr, value.Length); ptr += Alignment;
                 Marshal.WriteIntPtr(ptr, WriteString(value, allocations));
                 ptr += Alignment;
             }
             else
             {
-                Console.WriteLine($"The type {kvp.GetType().Name} is not yet supported");
-                throw new NotSupportedException($"The type {kvp.GetType().Name} is not yet supported");
+                Console.WriteLine($"The type {item.GetType().Name} is not yet supported");
+                throw new NotSupportedException($"The type {item.GetType().Name} is not yet supported");
             }
 
             return startPtr;
@@ -561,16 +561,16 @@ namespace xcorebridge
         {
             foreach (var kvp in dict)
             {
-                var isMap = kvp.Value as IEnumerable<KeyValuePair<string, object>>;
-                var isArray = kvp.Value as object[];
-                if (isMap != null)
+                var asMap = kvp.Value as IEnumerable<KeyValuePair<string, object>>;
+                var asArray = kvp.Value as object[];
+                if (asMap != null)
                 {
                     // Containers themselves are never passed to func, only their leaves.
-                    Navigate(isMap, func, level + 1);
+                    Navigate(asMap, func, level + 1);
                 }
-                else if (isArray != null)
+                else if (asArray != null)
                 {
-                    Navigate(isArray, func, level + 1);
+                    Navigate(asArray, func, level + 1);
                 }
                 else
                 {
@@ -584,15 +584,15 @@ namespace xcorebridge
             for (var i = 0; i < items.Length; i++)
             {
                 var item = items[i];
-                var isMap = item as IEnumerable<KeyValuePair<string, object>>;
-                var isArray = item as object[];
-                if (isMap != null)
+                var asMap = item as IEnumerable<KeyValuePair<string, object>>;
+                var asArray = item as object[];
+                if (asMap != null)
                 {
-                    Navigate(isMap, func, level + 1);
+                    Navigate(asMap, func, level + 1);
                 }
-                else if (isArray != null)
+                else if (asArray != null)
                 {
-                    Navigate(isArray, func, level + 1);
+                    Navigate(asArray, func, level + 1);
                 }
                 else
                 {
@@ -606,17 +606,17 @@ namespace xcorebridge
         {
             foreach (var kvp in dict)
             {
-                var isMap = kvp.Value as IEnumerable<KeyValuePair<string, object>>;
-                var isArray = kvp.Value as object[];
-                if (isMap != null)
+                var asMap = kvp.Value as IEnumerable<KeyValuePair<string, object>>;
+                var asArray = kvp.Value as object[];
+                if (asMap != null)
                 {
                     Console.WriteLine($"Sub [{kvp.Key}]");
-                    DumpList(isMap, indent + 1);
+                    DumpList(asMap, indent + 1);
                 }
-                else if (isArray != null)
+                else if (asArray != null)
                 {
                     Console.WriteLine($"Arr [{kvp.Key}]");
-                    DumpList(isArray, indent + 1);
+                    DumpList(asArray, indent + 1);
                 }
                 else
                 {
@@ -631,17 +631,17 @@ namespace xcorebridge
             for (var i = 0; i < items.Length; i++)
             {
                 var item = items[i];
-                var isMap = item as IEnumerable<KeyValuePair<string, object>>;
-                var isArray = item as object[];
-                if (isMap != null)
+                var asMap = item as IEnumerable<KeyValuePair<string, object>>;
+                var asArray = item as object[];
+                if (asMap != null)
                 {
                     Console.WriteLine($"Sub [{i}]");
-                    DumpList(isMap, indent + 1);
+                    DumpList(asMap, indent + 1);
                 }
-                else if (isArray != null)
+                else if (asArray != null)
                 {
                     Console.WriteLine($"Arr [{i}]");
-                    DumpList(isArray, indent + 1);
+                    DumpList(asArray, indent + 1);
                 }
                 else
                 {
