@@ -855,7 +855,7 @@ namespace xcorebridge
                 infoProp.Add(new KeyValuePair<string, object>("CanWrite", p.CanWrite));
                 infoProp.Add(new KeyValuePair<string, object>("OverloadId", p.OverloadId));
 
-                var pParamsPlaceholder = new List<KeyValuePair<string, object>>();
+                var pParameters = new List<KeyValuePair<string, object>>();
 
                 foreach (var pp in p.Parameters)
                 {
@@ -866,10 +866,10 @@ namespace xcorebridge
                     param.Add(new KeyValuePair<string, object>("TypeCode", (int)pp.Type.TypeCode));
                     param.Add(new KeyValuePair<string, object>("IsDelegate", pp.Type.IsDelegate));
                     param.Add(new KeyValuePair<string, object>("IsArrayOrCollection", pp.Type.IsArrayOrCollection));
-                    pParamsPlaceholder.Add(new KeyValuePair<string, object>(pp.Name, param));
+                    pParameters.Add(new KeyValuePair<string, object>(pp.Name, param));
                 }
 
-                infoProp.Add(new KeyValuePair<string, object>("Parameters", pParamsPlaceholder));
+                infoProp.Add(new KeyValuePair<string, object>("Parameters", pParameters));
 
                 properties.Add(new KeyValuePair<string, object>(p.Name, infoProp));
             }

@@ -659,7 +659,7 @@ namespace xcorebridge.Expressions
         /*
          * This is where things get serious... Make a lambda expression for generic event handlers
          */
-        public static LambdaExpression BuildEventInvoke2(EventInfo eventInfo, ParameterExpression promisePtrInput, ParameterExpression callbackPtrInput)
+        public static LambdaExpression BuildEventInvoke(EventInfo eventInfo, ParameterExpression promisePtrInput, ParameterExpression callbackPtrInput)
         {
             Type marshalType = typeof(System.Runtime.InteropServices.Marshal);
             MethodInfo invokeMethod = eventInfo.EventHandlerType.GetMethod("Invoke");
@@ -863,7 +863,7 @@ namespace xcorebridge.Expressions
             parameters.Add(callbackPtr);
 
             // Our event invoke body for resolving the promise from javascript
-            var eventInvokeBuild = BuildEventInvoke2(eventInfo, promisePtr, callbackPtr);
+            var eventInvokeBuild = BuildEventInvoke(eventInfo, promisePtr, callbackPtr);
 
             // Build the expression for adding the event handler
             var eventInfoExpr = Expression.Constant(eventInfo);

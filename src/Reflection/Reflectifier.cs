@@ -131,12 +131,12 @@ namespace xcorebridge.Reflection
         /// </summary>
         private static void PopulateConstructors(InfoType infoType, bool areStatic, IEnumerable<ConstructorInfo> constructors, TypeLookup lookup)
         {
-            var grouppedConstructors = constructors
+            var groupedConstructors = constructors
                 .OrderBy(t => t.Name)
                 .GroupBy(t => t.Name, t => t);
 
             var constructorsOid = 0;
-            foreach (var itemGroup in grouppedConstructors)
+            foreach (var itemGroup in groupedConstructors)
             {
                 foreach (var item in itemGroup)
                 {
@@ -177,11 +177,11 @@ namespace xcorebridge.Reflection
         private static void PopulateProperties(InfoType infoType, bool areStatic, IEnumerable<PropertyInfo> properties, TypeLookup lookup, ref int startingOid)
         {
 
-            var grouppedProperties = properties
+            var groupedProperties = properties
                 .OrderBy(t => t.Name)
                 .GroupBy(t => t.Name, t => t);
 
-            foreach (var itemGroup in grouppedProperties)
+            foreach (var itemGroup in groupedProperties)
             {
                 foreach (var item in itemGroup)
                 {
@@ -229,11 +229,11 @@ namespace xcorebridge.Reflection
 
         private static void PopulateMethods(InfoType infoType, bool areStatic, IEnumerable<MethodInfo> methods, TypeLookup lookup, ref int startingOid)
         {
-            var grouppedMethods = methods
+            var groupedMethods = methods
                 .OrderBy(t => t.Name)
                 .GroupBy(t => t.Name, t => t);
 
-            foreach (var itemGroup in grouppedMethods)
+            foreach (var itemGroup in groupedMethods)
             {
                 foreach (var item in itemGroup)
                 {
@@ -295,11 +295,11 @@ namespace xcorebridge.Reflection
 
         private static void PopulateEvents(InfoType infoType, bool areStatic, IEnumerable<EventInfo> events, TypeLookup lookup, ref int startingOid)
         {
-            var grouppedEvents = events
+            var groupedEvents = events
                 .OrderBy(t => t.Name)
                 .GroupBy(t => t.Name, t => t);
 
-            foreach (var itemGroup in grouppedEvents)
+            foreach (var itemGroup in groupedEvents)
             {
                 foreach (var item in itemGroup)
                 {
