@@ -44,13 +44,11 @@ namespace xcorebridge.Reflection
 
             lookup.Add(infoType);
 
-            /// CALCULATE DATA
-
-            /// Constructors - non static
+            // Constructors - non static
             var constructors = info.GetConstructors(BindingFlags.Instance | BindingFlags.Public).ToArray();
             PopulateConstructors(infoType, areStatic: false, constructors: constructors, lookup: lookup);
 
-            /// Properties
+            // Properties
             var startingOid = 0;
 
             var properties = info.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
@@ -59,7 +57,7 @@ namespace xcorebridge.Reflection
             properties = info.GetProperties(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
             PopulateProperties(infoType, areStatic: true, properties: properties, lookup: lookup, startingOid: ref startingOid);
 
-            /// Methods
+            // Methods
             startingOid = 0;
 
             // Special-name methods, such as property accessors and event add/remove, are left out
