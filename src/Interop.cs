@@ -233,7 +233,7 @@ namespace xcorebridge
                 }
                 // value
                 ptr += Alignment;
-                // keyLength
+                // the value's second slot
                 ptr += Alignment;
             }
             // The result is a Dictionary, so nested values can later be cast to ICollection and
@@ -284,7 +284,7 @@ namespace xcorebridge
                 }
                 // value
                 ptr += Alignment;
-                // skip the keyLength (0, since it isn't an object field)
+                // skip the value's second slot
                 ptr += Alignment;
             }
             return map;

@@ -371,9 +371,6 @@ namespace xcorebridge.Expressions
                 // The converter is lambda t => conversion(t), turning the awaited value into a
                 // pointer only after the task completes.
                 var convBackLambda = Expression.Lambda(Expression.Call(null, conversionBack, resultParameter), resultParameter);
-                // A bare lambda in the block is only a value that is never used; the one passed
-                // below does the work.
-                body.Add(convBackLambda);
 
                 // Get the helper method for converting the async result back
                 var buildReturnExpression = Expression.Call(null, asyncConvertBackExpr, result, convBackLambda);
