@@ -124,13 +124,13 @@ namespace xcorebridge.Expressions
 				return del;
 			}
 
-			var methodInfo = runtimeInfo.Metadata.Properties.FirstOrDefault(m => m.Name == property && m.OverloadId == overloadId);
-			if (methodInfo == null)
+			var propertyInfo = runtimeInfo.Metadata.Properties.FirstOrDefault(m => m.Name == property && m.OverloadId == overloadId);
+			if (propertyInfo == null)
 			{
 				return null;
 			}
 
-			del = ExpressionInterop.BuildCallPropertyGet(methodInfo.PropertyInfo).Compile();
+			del = ExpressionInterop.BuildCallPropertyGet(propertyInfo.PropertyInfo).Compile();
 			_propertyGetToDelegateMap[key] = del;
 
 			return del;
@@ -147,13 +147,13 @@ namespace xcorebridge.Expressions
 				return del;
 			}
 
-			var methodInfo = runtimeInfo.Metadata.Properties.FirstOrDefault(m => m.Name == property && m.OverloadId == overloadId);
-			if (methodInfo == null)
+			var propertyInfo = runtimeInfo.Metadata.Properties.FirstOrDefault(m => m.Name == property && m.OverloadId == overloadId);
+			if (propertyInfo == null)
 			{
 				return null;
 			}
 
-			del = ExpressionInterop.BuildCallPropertySet(methodInfo.PropertyInfo).Compile();
+			del = ExpressionInterop.BuildCallPropertySet(propertyInfo.PropertyInfo).Compile();
 			_propertySetToDelegateMap[key] = del;
 
 			return del;
