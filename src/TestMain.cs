@@ -72,7 +72,7 @@ namespace xcorebridge
 		/// </summary>
 		public static void PassKV3(IntPtr ptrData, IntPtr promise, IntPtr ptrCallback, bool manualFree)
         {
-			var gcHandles = new List<IntPtr>();
+			var allocations = new List<IntPtr>();
 
 			Console.WriteLine($"PassKV3");
 			var funcResult = System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer<ResponseDelegateVMap>(ptrCallback);
@@ -91,10 +91,10 @@ namespace xcorebridge
 				result.Add(new KeyValuePair<string, object>(ex.GetType().Name, ex.ToString()));
 			}
 
-			var mapToPass = Interop.WriteMap(result, gcHandles);		
-			// gcHandles collects the handles made while writing the map, so they can be released
+			var mapToPass = Interop.WriteMap(result, allocations);		
+			// allocations collects the blocks allocated while writing the map, so they are freed
 			// together with the table.
-			var dataPtr = Interop.CreateTableOfResults(mapToPass, gcHandles, manualFree, rejected);
+			var dataPtr = Interop.CreateTableOfResults(mapToPass, allocations, manualFree, rejected);
 			funcResult(promise, dataPtr);
 
 			if (!manualFree)
